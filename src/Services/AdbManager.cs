@@ -1282,15 +1282,15 @@ namespace AdbWifiInstaller.Services
                         var result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token);
                         if (result.MessageType == WebSocketMessageType.Text)
                         {
-                            return (true, $"Đã gửi yêu cầu cài đặt WiFi thành công qua cổng 8989!");
+                            return (true, $"Đã gửi yêu cầu cài đặt WiFi thành công qua cổng 8082!");
                         }
                         
-                        return (true, $"Yêu cầu kết nối WiFi đã được gửi đi qua cổng 8989.");
+                        return (true, $"Yêu cầu kết nối WiFi đã được gửi đi qua cổng 8082.");
                     }
                 }
                 catch (Exception ex)
                 {
-                    return (false, $"Lỗi kết nối cổng 8989: {ex.Message}. Hãy kiểm tra IP và cổng kết nối!");
+                    return (false, $"Lỗi kết nối cổng 8082: {ex.Message}. Hãy kiểm tra IP và cổng kết nối!");
                 }
             }
             finally
@@ -1511,7 +1511,7 @@ namespace AdbWifiInstaller.Services
         #endregion
 
         /// <summary>
-        /// Sends HTTP POST to http://192.168.43.1:8989/api/configwifi with JSON body.
+        /// Sends HTTP POST to http://192.168.43.1:8989/api/configwifi with JSON body (SPEAKER_AP_IP overrides the host).
         /// </summary>
         public async Task<(bool success, string message)> SendWifiConfigHttpAsync(string ssid, string password, string security = "WPA")
         {
@@ -1530,7 +1530,7 @@ namespace AdbWifiInstaller.Services
                     var jsonStr = System.Text.Json.JsonSerializer.Serialize(jsonPayload);
                     
                     var content = new System.Net.Http.StringContent(jsonStr, Encoding.UTF8, "application/x-www-form-urlencoded");
-                    string url = $"http://192.168.43.1:8989/api/configwifi";
+                    string url = $"http://{Environment.GetEnvironmentVariable("SPEAKER_AP_IP") ?? "192.168.43.1"}:8989/api/configwifi";
                     
                     RaiseLog($"Gửi cấu hình WiFi (HTTP POST) tới {url}...");
                     
