@@ -88,11 +88,14 @@ namespace AdbWifiInstaller
 
             StatusText.Text = $"Đang kết nối tới {ip}:{port}...";
             var result = await _adbManager.ConnectAsync(ip, port);
-            UpdateConnectionStatus();
             if (result.success)
             {
                 var (manufacturer, model) = await _adbManager.GetDeviceQuickInfoAsync();
                 ConnectionStatusText.Text = $"Đã kết nối: {_adbManager.ConnectedDevice} ({manufacturer} {model})";
+            }
+            else
+            {
+                UpdateConnectionStatus();
             }
             StatusText.Text = result.message;
             ShowResult(result);
