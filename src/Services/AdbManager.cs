@@ -1366,7 +1366,7 @@ namespace AdbWifiInstaller.Services
         {
             // True for any positive version below 3448; 0 or a negative value gives false. This is
             // independent of the supported list.
-            return firmwareVersion > 0 && firmwareVersion < TargetFirmwareVersion && firmwareVersion != TargetFirmwareVersion;
+            return firmwareVersion > 0 && firmwareVersion < TargetFirmwareVersion;
         }
 
         /// <summary>
