@@ -401,19 +401,19 @@ namespace AdbWifiInstaller.Services
             var device = devices[0];
 
             // Get device details using getprop
-            var props = new[]
+            var props = new (string, Action<string>)[]
             {
-                ("ro.product.manufacturer", (Action<string>)(v => info.Manufacturer = v)),
-                ("ro.product.model", (Action<string>)(v => info.Model = v)),
-                ("ro.product.device", (Action<string>)(v => info.Device = v)),
-                ("ro.serialno", (Action<string>)(v => info.SerialNumber = v)),
-                ("ro.build.version.release", (Action<string>)(v => info.AndroidVersion = v)),
-                ("ro.build.version.sdk", (Action<string>)(v => info.SdkVersion = v)),
-                ("ro.build.version.security_patch", (Action<string>)(v => info.SecurityPatch = v)),
-                ("ro.build.display.id", (Action<string>)(v => info.BuildNumber = v)),
-                ("ro.build.fingerprint", (Action<string>)(v => info.BuildFingerprint = v)),
-                ("ro.build.description", (Action<string>)(v => info.BuildDescription = v)),
-                ("ro.build.version.incremental", (Action<string>)(v => info.FirmwareVersion = v))
+                ("ro.product.manufacturer", v => info.Manufacturer = v),
+                ("ro.product.model", v => info.Model = v),
+                ("ro.product.device", v => info.Device = v),
+                ("ro.serialno", v => info.SerialNumber = v),
+                ("ro.build.version.release", v => info.AndroidVersion = v),
+                ("ro.build.version.sdk", v => info.SdkVersion = v),
+                ("ro.build.version.security_patch", v => info.SecurityPatch = v),
+                ("ro.build.display.id", v => info.BuildNumber = v),
+                ("ro.build.fingerprint", v => info.BuildFingerprint = v),
+                ("ro.build.description", v => info.BuildDescription = v),
+                ("ro.build.version.incremental", v => info.FirmwareVersion = v)
             };
 
             foreach (var (prop, setter) in props)
