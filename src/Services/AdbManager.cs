@@ -213,7 +213,7 @@ namespace AdbWifiInstaller.Services
                             // On timeout any lines already captured are discarded; only the log
                             // keeps them.
                             process.Kill();
-                            RaiseLog($"  ! Command timeout!");
+                            RaiseLog("  ! Command timeout!");
                             return (false, "", "Command timeout");
                         }
                     }
@@ -638,7 +638,7 @@ namespace AdbWifiInstaller.Services
                 if (unisoundSuccess && autodlnaSuccess)
                     return (true, "Cài đặt AutoDLNA + Unisound thành công! Loa đang khởi động lại.");
                 else if (unisoundSuccess || autodlnaSuccess)
-                    return (true, $"Một số cài đặt thành công. Loa đang khởi động lại.");
+                    return (true, "Một số cài đặt thành công. Loa đang khởi động lại.");
                 else
                     return (false, "Cài đặt thất bại!");
             }
@@ -1001,8 +1001,8 @@ namespace AdbWifiInstaller.Services
                 await RunAdbCommandAsync($"shell am force-stop {domeePkg}");
                 progress?.Report(("[4/11] Đang gỡ bỏ các phiên bản cũ...", 45));
                 // Ensure old apps from AI voicebot are removed to avoid conflict
-                await RunAdbCommandAsync($"shell /system/bin/pm uninstall com.phicomm.r1.xiaozhi");
-                await RunAdbCommandAsync($"shell /system/bin/pm uninstall info.dourok.voicebot");
+                await RunAdbCommandAsync("shell /system/bin/pm uninstall com.phicomm.r1.xiaozhi");
+                await RunAdbCommandAsync("shell /system/bin/pm uninstall info.dourok.voicebot");
                 // Uninstalling the existing package first means the new install starts without its
                 // previous data.
                 await RunAdbCommandAsync($"shell /system/bin/pm uninstall {domeePkg}");
@@ -1056,7 +1056,7 @@ namespace AdbWifiInstaller.Services
                 progress?.Report(("[9/11] Đang khởi động ứng dụng Domee...", 90));
                 await RunAdbCommandAsync($"shell /system/bin/pm enable {domeePkg}/.feature.boot.BootReceiver");
                 await RunAdbCommandAsync($"shell am start -n {domeePkg}/.MainActivity");
-                await RunAdbCommandAsync($"shell settings put secure accessibility_enabled 1");
+                await RunAdbCommandAsync("shell settings put secure accessibility_enabled 1");
 
                 progress?.Report(("=== CÀI ĐẶT DOME HOÀN TẤT! ===", 100));
                 return (true, "Cài đặt bản Domee thành công! Bản Domee đã sẵn sàng sử dụng.");
@@ -1282,10 +1282,10 @@ namespace AdbWifiInstaller.Services
                         var result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token);
                         if (result.MessageType == WebSocketMessageType.Text)
                         {
-                            return (true, $"Đã gửi yêu cầu cài đặt WiFi thành công qua cổng 8082!");
+                            return (true, "Đã gửi yêu cầu cài đặt WiFi thành công qua cổng 8082!");
                         }
                         
-                        return (true, $"Yêu cầu kết nối WiFi đã được gửi đi qua cổng 8082.");
+                        return (true, "Yêu cầu kết nối WiFi đã được gửi đi qua cổng 8082.");
                     }
                 }
                 catch (Exception ex)
@@ -1541,10 +1541,10 @@ namespace AdbWifiInstaller.Services
                     
                     await httpClient.PostAsync(url, content);
                     
-                    return (true, $"Đã gửi cấu hình WiFi tới loa. Hãy chờ loa thông báo 'Kết nối thành công'.");
+                    return (true, "Đã gửi cấu hình WiFi tới loa. Hãy chờ loa thông báo 'Kết nối thành công'.");
                 }
             }
-            catch (System.Threading.Tasks.TaskCanceledException)
+            catch (TaskCanceledException)
             {
                 return (true, "Đã gửi cấu hình WiFi (timeout - có thể vẫn thành công). Hãy chờ loa thông báo.");
             }
