@@ -992,11 +992,11 @@ namespace AdbWifiInstaller.Services
                 // BƯỚC 2: Chuẩn bị môi trường Domee
                 progress?.Report(("=== BƯỚC 2: Quy trình Domee (BAT) ===", 30));
 
-                // [B.2] Tắt toàn bộ ứng dụng Phicomm để giải phóng hệ thống và giao diện
+                // Tắt toàn bộ ứng dụng Phicomm để giải phóng hệ thống và giao diện
                 progress?.Report(("[2/11] Đang tắt các ứng dụng Phicomm hệ thống...", 35));
                 await HidePhicommAppsForDomeeAsync();
 
-                // [B.3 & B.4] Dừng và Unregister kịch bản cũ
+                // Dừng và Unregister kịch bản cũ
                 progress?.Report(("[3/11] Đang dừng phiên bản cũ...", 40));
                 await RunAdbCommandAsync($"shell am force-stop {domeePkg}");
                 progress?.Report(("[4/11] Đang gỡ bỏ các phiên bản cũ...", 45));
@@ -1007,13 +1007,13 @@ namespace AdbWifiInstaller.Services
                 // previous data.
                 await RunAdbCommandAsync($"shell /system/bin/pm uninstall {domeePkg}");
 
-                // [B.5] Tải APK mới vào bộ nhớ
+                // Tải APK mới vào bộ nhớ
                 progress?.Report(("[5/11] Đang tải bản Domee lên loa...", 55));
                 // domeeApkPath is not checked with File.Exists. A missing file fails the push,
                 // then the install, which triggers the restore.
                 await PushFileAsync(domeeApkPath, storagePath);
 
-                // [B.6] Cài đặt từ đường dẫn nội bộ
+                // Cài đặt từ đường dẫn nội bộ
                 progress?.Report(("[6/11] Đang cài đặt bản Domee...", 65));
                 var installResult = await InstallApkFromDeviceAsync(storagePath);
                 if (!installResult.success)
@@ -1023,7 +1023,7 @@ namespace AdbWifiInstaller.Services
                     return (false, $"Cài đặt Domee thất bại: {installResult.message}");
                 }
 
-                // [B.7] Cấp quyền (Grant required permissions)
+                // Cấp quyền (Grant required permissions)
                 progress?.Report(("[7/11] Đang cấp quyền hệ thống cho Domee...", 75));
                 string[] requiredPerms = {
                     "android.permission.RECORD_AUDIO",
@@ -1048,11 +1048,11 @@ namespace AdbWifiInstaller.Services
                     await RunAdbCommandAsync($"shell /system/bin/pm grant {domeePkg} {perm}");
                 }
 
-                // [B.8] Dọn dẹp file tạm
+                // Dọn dẹp file tạm
                 progress?.Report(("[8/11] Đang dọn dẹp file tạm...", 85));
                 await DeleteRemoteFileAsync(storagePath);
 
-                // [B.9 & B.10] Execute Service Initialization & Run
+                // Execute Service Initialization & Run
                 progress?.Report(("[9/11] Đang khởi động ứng dụng Domee...", 90));
                 await RunAdbCommandAsync($"shell /system/bin/pm enable {domeePkg}/.feature.boot.BootReceiver");
                 await RunAdbCommandAsync($"shell am start -n {domeePkg}/.MainActivity");
